@@ -224,7 +224,7 @@ internal sealed class ProgressPublisher : IDisposable
 /// </summary>
 internal sealed class SetupWindow : Form
 {
-    private static readonly Color Ink = Color.FromArgb(20, 43, 60), Teal = Color.FromArgb(0, 119, 112), Muted = Color.FromArgb(99, 115, 129);
+    internal static readonly Color Ink = Color.FromArgb(20, 43, 60), Teal = Color.FromArgb(0, 119, 112), Muted = Color.FromArgb(99, 115, 129);
     private readonly Button install, remove;
     private readonly KeyboardDiagram keyboard;
     private readonly TextBox typing;
