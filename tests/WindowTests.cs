@@ -56,6 +56,20 @@ public sealed class WindowTests : IDisposable
     }
 
     [Fact]
+    public void PreviewProgressShowsSampleAt68WithButtonsDisabled()
+    {
+        using (SetupWindow window = new SetupWindow())
+        {
+            window.ShowProgressPreview();
+            window.Show();
+            Application.DoEvents();
+            Assert.True(Field<OperationProgress>(window, "progress").Visible);
+            Assert.Equal("68%", Field<Label>(window, "progressAmount").Text);
+            Assert.False(Field<Button>(window, "install").Enabled || Field<Button>(window, "remove").Enabled);
+        }
+    }
+
+    [Fact]
     public void HelpButtonOpensHelpDialog()
     {
         using (SetupWindow window = Shown())
