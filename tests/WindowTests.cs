@@ -19,9 +19,13 @@ public sealed class WindowTests : IDisposable
         return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
     }
 
-    private static SetupWindow Shown()
+    /// <summary>
+    /// Like Main, a preview is set up before the window is shown.
+    /// </summary>
+    private static SetupWindow Shown(bool preview = false)
     {
         SetupWindow window = new SetupWindow();
+        if (preview) window.ShowProgressPreview();
         window.Show();
         Application.DoEvents();
         return window;
@@ -58,11 +62,8 @@ public sealed class WindowTests : IDisposable
     [Fact]
     public void PreviewProgressShowsSampleAt68WithButtonsDisabled()
     {
-        using (SetupWindow window = new SetupWindow())
+        using (SetupWindow window = Shown(preview: true))
         {
-            window.ShowProgressPreview();
-            window.Show();
-            Application.DoEvents();
             Assert.True(Field<OperationProgress>(window, "progress").Visible);
             Assert.Equal("68%", Field<Label>(window, "progressAmount").Text);
             Assert.False(Field<Button>(window, "install").Enabled || Field<Button>(window, "remove").Enabled);
