@@ -170,7 +170,7 @@ internal static class SetupProgram {
     /// a catch block that restores the saved list and marker.
     /// </summary>
     private static string LanguageScript(bool install) {
-        string body = @"
+        string prologue = @"
 $ErrorActionPreference='Stop'
 # TRUSTED_MODULES_BEGIN
 $PSModuleAutoLoadingPreference='None'
@@ -195,7 +195,7 @@ try {
         // The install body adds the Uzbek Latin language only when absent, clearing its default
         // tips so the new tip is its only input. The AddedLanguage flag is written only in that
         // case, and an existing flag is left untouched when the language already existed.
-        string body2 = install
+        string body = install
             ? @"
  $lang=$list | Where-Object LanguageTag -eq 'uz-Latn-UZ' | Select-Object -First 1
  $created=$false
@@ -229,7 +229,7 @@ try {
         // with the first saved tag and then emptied. A failed restore throws one message carrying
         // both the rollback error and the original error; otherwise the original failure is
         // rethrown.
-        return body + body2 + @"
+        return prologue + body + @"
 } catch {
  $failure=$_
  try {
@@ -274,12 +274,12 @@ try {
         }
         if (replaceOwn) {
             // Same release: only the display name is rewritten and the language list refreshed.
-            string windows0 = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             bool sameReleaseRename = true;
             // Both DLLs must already be on disk with hashes equal to the embedded payloads; a
             // single missing or different file sends installation down the full copy path.
             foreach (string arch in new[] { "amd64", "wow64" }) {
-                string path = Path.Combine(windows0, arch == "amd64" ? @"System32" : @"SysWOW64", Dll);
+                string path = Path.Combine(windowsFolder, arch == "amd64" ? @"System32" : @"SysWOW64", Dll);
                 if (!File.Exists(path) || Hash(File.ReadAllBytes(path)) != Hash(Resource(arch))) sameReleaseRename = false;
             }
             // In the rename path no files or new registry keys are written, so no recovery object
