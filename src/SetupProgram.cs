@@ -318,7 +318,7 @@ try {
                     using (FileStream s = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read)) {
                         // The delete action is registered before writing, so a partially written
                         // file is also removed on rollback.
-                        string createdFile = path; recovery.Add(delegate { File.Delete(createdFile); });
+                        recovery.Add(delegate { File.Delete(path); });
                         s.Write(payload, 0, payload.Length);
                     }
                 }
