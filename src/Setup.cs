@@ -283,7 +283,7 @@ internal sealed class SetupWindow : Form
         typing.SetBounds(30, 472, 840, 60); Controls.Add(typing);
         // The typing box, gate and progress control share the same bounds; UpdateInputGate picks
         // between typing and gate, and PrepareInlineProgress raises progress above both.
-        gate = new PreviewGate { }; gate.SetBounds(30, 472, 840, 60); Controls.Add(gate);
+        gate = new PreviewGate(); gate.SetBounds(30, 472, 840, 60); Controls.Add(gate);
         keyObserver = new WindowKeyObserver(
             this,
             (key, pressed) =>
@@ -472,7 +472,7 @@ internal sealed class SetupWindow : Form
                 // Shell execute with the runas verb asks Windows for elevation. The arguments pass
                 // the mode, the current user's SID and the pipe ID.
                 ProcessStartInfo start = new ProcessStartInfo(Application.ExecutablePath,
-                    (adding ? "--install " : "--uninstall ") + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value + " " + job)
+                    (adding ? "--install " : "--uninstall ") + WindowsIdentity.GetCurrent().User.Value + " " + job)
                 { UseShellExecute = true, Verb = "runas" };
                 using (Process process = Process.Start(start))
                 {
@@ -551,7 +551,7 @@ internal sealed class PreviewGate : Control
             e.Graphics.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
         // The text area is inset 16 px on each side and 5 px top and bottom.
         TextRenderer.DrawText(e.Graphics, message, messageFont,
-            new Rectangle(16, 5, Width - 32, Height - 10), Color.FromArgb(99, 115, 129),
+            new Rectangle(16, 5, Width - 32, Height - 10), SetupWindow.Muted,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter |
             TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
     }
