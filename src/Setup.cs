@@ -380,8 +380,8 @@ internal sealed class SetupWindow : Form
             // Installed under the expected name gives "Qayta sozlash", installed otherwise gives
             // "Yangilash", and not installed gives "O‘rnatish". Any failure while checking
             // disables both buttons.
-            bool installed = SetupProgram.Installed(), displayed = installed && SetupProgram.InstalledName() == "Yangi Özbek Alifbosi";
-            install.Text = displayed ? "Qayta sozlash" : (installed ? "Yangilash" : "O‘rnatish");
+            bool installed = SetupProgram.Installed(), hasDisplayName = installed && SetupProgram.InstalledName() == SetupProgram.DisplayName;
+            install.Text = hasDisplayName ? "Qayta sozlash" : (installed ? "Yangilash" : "O‘rnatish");
             install.Enabled = true; remove.Enabled = installed;
         }
         catch { install.Enabled = remove.Enabled = false; }
