@@ -66,7 +66,8 @@ public sealed class WindowTests : IDisposable
         {
             Assert.True(Field<OperationProgress>(window, "progress").Visible);
             Assert.Equal("68%", Field<Label>(window, "progressAmount").Text);
-            Assert.False(Field<Button>(window, "install").Enabled || Field<Button>(window, "remove").Enabled);
+            Assert.False(Field<Button>(window, "install").Enabled);
+            Assert.False(Field<Button>(window, "remove").Enabled);
         }
     }
 
